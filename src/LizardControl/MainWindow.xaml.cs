@@ -461,6 +461,11 @@ namespace LizardControl
 						statusComPort.Text = comPort.StatusText();
 						statusComPort_Led.Fill = comPort.IsOpen() ? ledColor.green : ledColor.red;
 						
+						// messages from the COM thread, such as a port that failed to open
+						string portMessage;
+						if (sharedData.portStatus.TryDequeue(out portMessage))
+							statusMessage.Text = portMessage.Trim();
+						
 					}
 				),
 				System.Windows.Threading.DispatcherPriority.ApplicationIdle);

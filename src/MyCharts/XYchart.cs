@@ -223,6 +223,15 @@ namespace MyCharts
         }
 
         /// <summary>
+        /// Writes one Bgr32 pixel into the BackBuffer, which the caller has locked.
+        /// </summary>
+        unsafe private void setPixel(int x, int y, Color color)
+        {
+            int* imageData = (int*)graphBitmap.BackBuffer;
+            imageData[y * graphBitmap.PixelWidth + x] = color.R << 16 | color.G << 8 | color.B;
+        }
+
+        /// <summary>
         /// Steps in 24.8 fixed point (the shift by 8 scales by 256). The loops run inc or inc1
         /// times, so the end point itself is not drawn. Each pixel's offset is its row times the
         /// width plus its column, which assumes the stride is exactly 4·width, as it is for Bgr32.
