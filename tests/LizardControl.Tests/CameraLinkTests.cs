@@ -75,6 +75,8 @@ namespace LizardControl.Tests
         [Fact]
         public void Open_ReportsThePort_LogsTheTraffic_AndReadsTheDevice()
         {
+            // stale readings, so that the device's zero positions are seen to land
+            this[SharedData.ParamID.ZOOM_POS] = this[SharedData.ParamID.ANGLE_POS1] = this[SharedData.ParamID.ANGLE_POS2] = -1;
             comPort.Open(PortNo);
             WaitFor(() => comPort.IsOpen());
             Assert.Equal("[ COM3: 9600, None, 8, One ]   Open ", comPort.StatusText());
@@ -86,8 +88,9 @@ namespace LizardControl.Tests
             Assert.True(Logged("88010001FF  →") && Logged("88010001FF"));
             Assert.Equal(2, this[SharedData.ParamID.FOCUS_MODE]);
             Assert.Equal(0x1000, this[SharedData.ParamID.FOCUS_POS]);
-            Assert.True(Logged("81090447FF  →") && Logged("905000000000FF"));     // zoom 0
-            Assert.True(Logged("81090612FF  →") && Logged("9050000000000000000000FF"));   // pan, tilt 0
+            Assert.Equal(0, this[SharedData.ParamID.ZOOM_POS]);
+            Assert.Equal(0, this[SharedData.ParamID.ANGLE_POS1]);
+            Assert.Equal(0, this[SharedData.ParamID.ANGLE_POS2]);
         }
 
         [Fact]
