@@ -130,6 +130,9 @@ namespace LizardControl
         {
             if(msgBoxInProgress != null)
                 msgBoxes[msgBoxInProgress.Value].bTxReq = false;
+            // Home ends here by its completion, an error or a timeout, and each re-arms it.
+            if(msgBoxInProgress == (uint)MsgBoxNames.CMD_PAN_TILT_HOME)
+                bHome = sharedData.param[6] = 0;
             replyTimer = 0;
             msgBoxInProgress = null;
         }
@@ -542,8 +545,8 @@ namespace LizardControl
             int ret = -1;
 
             int i = sharedData.param[6];
-            // Home is sent once per request. bHome blocks a resend until the completion clears
-            // both it and param[6].
+            // Home is sent once per request. bHome blocks a resend until its completion, an error
+            // or a timeout clears both it and param[6].
             if (i != 0 && bHome == 0)
             {   // pan/tilt home
                 bHome = 1;

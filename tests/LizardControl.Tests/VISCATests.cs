@@ -192,7 +192,7 @@ namespace LizardControl.Tests
         }
 
         [Fact]
-        public void Home_IsSentOnce_AndOnlyItsCompletionReArmsIt()
+        public void Home_IsSentOnce_AndReArmedWhenItEnds()
         {
             Handshake();
             this[SharedData.ParamID.PARK] = 1;
@@ -200,11 +200,17 @@ namespace LizardControl.Tests
             Complete();
             Assert.Equal(0, this[SharedData.ParamID.PARK]);
 
+            // An error reply, or no reply in 3000 ms, ends it too, and the next request sends it.
             this[SharedData.ParamID.PARK] = 1;
             Assert.Equal("81010604FF", NextCommand());
             Reply("906141FF");
-            Assert.Null(NextCommand());
-            Assert.Equal(1, this[SharedData.ParamID.PARK]);
+            Assert.Equal(0, this[SharedData.ParamID.PARK]);
+            this[SharedData.ParamID.PARK] = 1;
+            Assert.Equal("81010604FF", NextCommand());
+            Send(3000);
+            Assert.Equal(0, this[SharedData.ParamID.PARK]);
+            this[SharedData.ParamID.PARK] = 1;
+            Assert.Equal("81010604FF", NextCommand());
         }
 
         [Fact]
