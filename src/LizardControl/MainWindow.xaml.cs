@@ -494,9 +494,26 @@ namespace LizardControl
 			string fileName = configFilePathAndName();
 			
 			// write the file in a separate thread
-			Thread writer = new Thread(() => saveData(fileName, settings));
+			Thread writer = new Thread(() =>
+			{
+				try
+				{
+					saveData(fileName, settings);
+				}
+				catch
+				{
+					this.Dispatcher.Invoke(
+						new Action(
+							() =>
+							{
+								MessageBox.Show("The config file could not be saved:\n\n" + fileName, Title);
+							}
+						),
+						System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+				}
+			});
 			// Each save starts its own thread. Two saves in quick order could both open the same
-			// file.
+			// file; the one that can't open it is reported, like a folder that can't be written.
 			writer.Start();
 		}
 		
@@ -811,9 +828,9 @@ namespace LizardControl
 			}
 			else if (demoMode == DemoModes.ON)
 			{
-				// Reaching the last index counts as one pass and restarts from event 0 after 2
-				// seconds.
-				if (DateTime.Now >= dateTimeEndDemo || demoEventIndex >= demoEvents.Length - 1)
+				// The end of the last entry's hold counts as one pass and restarts from event 0
+				// after 2 seconds.
+				if (DateTime.Now >= dateTimeEndDemo || (demoEventIndex >= demoEvents.Length - 1 && DateTime.Now >= dateTimeNext))
 				{
 					// start over
 					// check nr of repetitions, exit if last is reached
@@ -1113,26 +1130,25 @@ namespace LizardControl
 			if ( Keyboard.IsKeyDown ( Key.End ) )
 			{
 				// Integer arithmetic truncates the step. For focus and zoom (max 8), key 1 gives
-				// 8*1/10 = 0, key 5 gives 4 and key 0 (v=10) gives 8. So the lowest step stores a
-				// zero speed, and the next press only sends a stop.
-				settings.focusSpeed = MAX_FOCUS_SPEED * v / 10;
+				// 8*1/10 = 0, raised to the lowest speed 1, key 5 gives 4 and key 0 (v=10) gives 8.
+				settings.focusSpeed = Math.Max(1, MAX_FOCUS_SPEED * v / 10);
 				sharedData.param[(int)SharedData.ParamID.FOCUS_SPEED] = settings.focusSpeed;
 				
 			}
 			else if ( Keyboard.IsKeyDown ( Key.Delete ) )
 			{
-				settings.focusSpeed = MAX_FOCUS_SPEED * v / 10;
+				settings.focusSpeed = Math.Max(1, MAX_FOCUS_SPEED * v / 10);
 				sharedData.param[(int)SharedData.ParamID.FOCUS_SPEED] = -settings.focusSpeed;
 			}
 			
 			if ( Keyboard.IsKeyDown ( Key.Prior ) )
 			{
-				settings.zoomSpeed = MAX_ZOOM_SPEED * v / 10;
+				settings.zoomSpeed = Math.Max(1, MAX_ZOOM_SPEED * v / 10);
 				sharedData.param[(int)SharedData.ParamID.ZOOM_SPEED] = settings.zoomSpeed;
 			}
 			else if ( Keyboard.IsKeyDown ( Key.Next ) )
 			{
-				settings.zoomSpeed = MAX_ZOOM_SPEED * v / 10;
+				settings.zoomSpeed = Math.Max(1, MAX_ZOOM_SPEED * v / 10);
 				sharedData.param[(int)SharedData.ParamID.ZOOM_SPEED] = -settings.zoomSpeed;
 			}
 			
