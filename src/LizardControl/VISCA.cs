@@ -235,8 +235,9 @@ namespace LizardControl
                                 case (uint)MsgBoxNames.CMD_ZOOM_SPEED: ok = true; break;
                                 case (uint)MsgBoxNames.CMD_LED_ADJUST: ok = true; break;
                                 case (uint)MsgBoxNames.CMD_PAN_TILT_HOME:
-                                    // messageCompleted clears param[6] together with bHome, which
-                                    // re-arms CmdOther.
+                                    // Clearing param[6] together with bHome re-arms CmdOther, so
+                                    // the next nonzero param[6] sends home again.
+                                    bHome = sharedData.param[6] = 0; // make sure it's cleared
                                     ok = true;
                                     break;
                             }
