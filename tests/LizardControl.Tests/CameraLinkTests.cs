@@ -79,8 +79,8 @@ namespace LizardControl.Tests
             this[SharedData.ParamID.ZOOM_POS] = this[SharedData.ParamID.ANGLE_POS1] = this[SharedData.ParamID.ANGLE_POS2] = -1;
             comPort.Open(PortNo);
             WaitFor(() => comPort.IsOpen());
-            Assert.Equal("[ COM3: 9600, None, 8, One ]   Open ", comPort.StatusText());
             WaitFor(() => data.portStatus.Contains("COM3 opened\n"));
+            Assert.Equal("[ COM3: 9600, None, 8, One ]   Open ", comPort.StatusText());
             Assert.True(Logged("PORT OPENED"));
 
             WaitFor(() => Logged("8109064AFF  →"));
