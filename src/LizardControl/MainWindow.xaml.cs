@@ -268,10 +268,10 @@ namespace LizardControl
 						int focusMode = sharedData.param[(int)SharedData.ParamID.FOCUS_MODE];
 						switch (focusMode)
 						{
-							case 3:
+							case (int)SharedData.FocusModes.MANUAL:
 								textBlock_FocusMode.Text = "MANUAL";
 								break;
-							case 2:
+							case (int)SharedData.FocusModes.AUTO:
 								textBlock_FocusMode.Text = "AUTO";
 								break;
 							default:
@@ -870,12 +870,12 @@ namespace LizardControl
 				
 				// copy data from the scheduled events into the execution registers
 				
-				sharedData.param[3] = demoEvents[demoEventIndex].zoom;
-				sharedData.param[4] = demoEvents[demoEventIndex].tilt;
-				sharedData.param[5] = demoEvents[demoEventIndex].pan;
-				sharedData.param[6] = demoEvents[demoEventIndex].home;
-				sharedData.param[7] = demoEvents[demoEventIndex].led1;
-				sharedData.param[8] = demoEvents[demoEventIndex].led2;
+				sharedData.param[(int)SharedData.ParamID.ZOOM_SPEED] = demoEvents[demoEventIndex].zoom;
+				sharedData.param[(int)SharedData.ParamID.TILT_SPEED] = demoEvents[demoEventIndex].tilt;
+				sharedData.param[(int)SharedData.ParamID.PAN_SPEED] = demoEvents[demoEventIndex].pan;
+				sharedData.param[(int)SharedData.ParamID.PARK] = demoEvents[demoEventIndex].home;
+				sharedData.param[(int)SharedData.ParamID.LED1_SPEED] = demoEvents[demoEventIndex].led1;
+				sharedData.param[(int)SharedData.ParamID.LED2_SPEED] = demoEvents[demoEventIndex].led2;
 			}
 			// end demo mode
 			
@@ -1403,18 +1403,18 @@ namespace LizardControl
 		{
 			int new_mode;
 			
-			// Mode 3 is shown as MANUAL and mode 2 as AUTO, matching the display switch in
-			// Timer1_Elapsed. Any other value switches to manual.
-			if (sharedData.param[(int)SharedData.ParamID.FOCUS_MODE] == 3)
+			// MANUAL switches to AUTO. Any other mode, including one the display shows as
+			// Unknown, switches to manual.
+			if (sharedData.param[(int)SharedData.ParamID.FOCUS_MODE] == (int)SharedData.FocusModes.MANUAL)
 			{
-				new_mode = 2;	// auto
+				new_mode = (int)SharedData.FocusModes.AUTO;
 			}
 			else
 			{
-				new_mode = 3;	// manual
+				new_mode = (int)SharedData.FocusModes.MANUAL;
 			}
 			
-			sharedData.param[1] = new_mode;
+			sharedData.param[(int)SharedData.ParamID.FOCUS_MODE_CMD] = new_mode;
 		}
 		
 		public class ReadConfig_EventArgs : EventArgs

@@ -132,7 +132,7 @@ namespace LizardControl
                 msgBoxes[msgBoxInProgress.Value].bTxReq = false;
             // Home ends here by its completion, an error or a timeout, and each re-arms it.
             if(msgBoxInProgress == (uint)MsgBoxNames.CMD_PAN_TILT_HOME)
-                bHome = sharedData.param[6] = 0;
+                bHome = sharedData.param[(int)SharedData.ParamID.PARK] = 0;
             replyTimer = 0;
             msgBoxInProgress = null;
         }
@@ -235,9 +235,9 @@ namespace LizardControl
                                 case (uint)MsgBoxNames.CMD_ZOOM_SPEED: ok = true; break;
                                 case (uint)MsgBoxNames.CMD_LED_ADJUST: ok = true; break;
                                 case (uint)MsgBoxNames.CMD_PAN_TILT_HOME:
-                                    // Clearing param[6] together with bHome re-arms CmdOther, so
-                                    // the next nonzero param[6] sends home again.
-                                    bHome = sharedData.param[6] = 0; // make sure it's cleared
+                                    // Clearing PARK together with bHome re-arms CmdOther, so
+                                    // the next nonzero PARK sends home again.
+                                    bHome = sharedData.param[(int)SharedData.ParamID.PARK] = 0; // make sure it's cleared
                                     ok = true;
                                     break;
                             }
@@ -358,8 +358,8 @@ namespace LizardControl
 
         int InqPanTiltPosition()
         {
-            // Exposes the pan/tilt inquiry's remaining linger time through param[23].
-            sharedData.param[23] = msgBoxes[(int)MsgBoxNames.INQ_PAN_TILT_POSITION].repeatTimer;
+            // Exposes the pan/tilt inquiry's remaining linger time through TEST1.
+            sharedData.param[(int)SharedData.ParamID.TEST1] = msgBoxes[(int)MsgBoxNames.INQ_PAN_TILT_POSITION].repeatTimer;
             return MsgBoxIndx_If_TxRequested((int)MsgBoxNames.INQ_PAN_TILT_POSITION);
         }
 
@@ -385,9 +385,9 @@ namespace LizardControl
 
         int InqPTC90Data()
         {
-            // A nonzero param[0] forces PTC90 data polling on every tier-2 turn, regardless of its
-            // repeat state.
-            if(sharedData.param[0] != 0)
+            // A nonzero UPDATE_RATE forces PTC90 data polling on every tier-2 turn, regardless of
+            // its repeat state.
+            if(sharedData.param[(int)SharedData.ParamID.UPDATE_RATE] != 0)
                 return (int)MsgBoxNames.INQ_PTC90DATA;
             return MsgBoxIndx_If_TxRequested((int)MsgBoxNames.INQ_PTC90DATA);
         }
@@ -416,14 +416,14 @@ namespace LizardControl
         int CmdPanTiltSpeed()
         {
             int ret = -1;
-            int i = sharedData.param[4], j = sharedData.param[5];
+            int i = sharedData.param[(int)SharedData.ParamID.TILT_SPEED], j = sharedData.param[(int)SharedData.ParamID.PAN_SPEED];
 
             if (tilt != i || rotate != j)
             {
                 tilt = i;
                 rotate = j;
 
-                // Pan speed comes from param[5] and tilt speed from param[4].
+                // Pan speed comes from PAN_SPEED and tilt speed from TILT_SPEED.
                 encode_Cmd_PanTiltSpeed(str_PanTilt_Speed, rotate, tilt);
                 msgBoxes[(int)MsgBoxNames.CMD_PAN_TILT_SPEED].message = str_PanTilt_Speed;
                 ret = (int)MsgBoxNames.CMD_PAN_TILT_SPEED;
@@ -446,7 +446,7 @@ namespace LizardControl
         int CmdLedAdj()
         {
             int ret = -1;
-            int i = sharedData.param[7], j = sharedData.param[8];
+            int i = sharedData.param[(int)SharedData.ParamID.LED1_SPEED], j = sharedData.param[(int)SharedData.ParamID.LED2_SPEED];
 
             if (led1 != i || led2 != j)
             {
@@ -468,7 +468,7 @@ namespace LizardControl
         {
             
             int ret = -1;
-            int i = sharedData.param[3];
+            int i = sharedData.param[(int)SharedData.ParamID.ZOOM_SPEED];
             
 
             if (zoom != i)
@@ -488,13 +488,13 @@ namespace LizardControl
         int CmdFocusMode()
         {
             int ret = -1;
-            int i = sharedData.param[1];
+            int i = sharedData.param[(int)SharedData.ParamID.FOCUS_MODE_CMD];
 
             if (focus_mode != i)
             {
                 focus_mode = i;
-                // Only param[1] == 3 selects manual focus. Every other value selects auto.
-                if (focus_mode == 3)
+                // Only MANUAL selects manual focus. Every other value selects auto.
+                if (focus_mode == (int)SharedData.FocusModes.MANUAL)
                 {
                     msgBoxes[(int)MsgBoxNames.CMD_FOCUS_MODE].message = str_CAM_Focus_Manual_Focus;
                 }
@@ -512,16 +512,16 @@ namespace LizardControl
         int CmdFocusSpeed()
         {
             int ret = -1;
-            int i = sharedData.param[2];
+            int i = sharedData.param[(int)SharedData.ParamID.FOCUS_SPEED];
 
             if (focus != i)
             {
                 // A focus speed change while in auto first sends manual mode and leaves focus
                 // unchanged. The next round therefore sees the difference again and sends the
                 // speed.
-                if (focus_mode != 3)
+                if (focus_mode != (int)SharedData.FocusModes.MANUAL)
                 {
-                    focus_mode = 3; sharedData.param[1] = focus_mode;
+                    focus_mode = (int)SharedData.FocusModes.MANUAL; sharedData.param[(int)SharedData.ParamID.FOCUS_MODE_CMD] = focus_mode;
                     msgBoxes[(int)MsgBoxNames.CMD_FOCUS_MODE].message = str_CAM_Focus_Manual_Focus;
                     ret = (int)MsgBoxNames.CMD_FOCUS_MODE;
                     Inquire((int)MsgBoxNames.INQ_FOCUS_MODE, true);
@@ -544,9 +544,9 @@ namespace LizardControl
         {
             int ret = -1;
 
-            int i = sharedData.param[6];
+            int i = sharedData.param[(int)SharedData.ParamID.PARK];
             // Home is sent once per request. bHome blocks a resend until its completion, an error
-            // or a timeout clears both it and param[6].
+            // or a timeout clears both it and PARK.
             if (i != 0 && bHome == 0)
             {   // pan/tilt home
                 bHome = 1;
@@ -717,7 +717,7 @@ namespace LizardControl
            bool ret = false;
             if (nBytes == 4)
             {
-                sharedData.param[9] = buffer[2];
+                sharedData.param[(int)SharedData.ParamID.FOCUS_MODE] = buffer[2];
                 ret = true;
             }
             return ret;
@@ -734,7 +734,7 @@ namespace LizardControl
                 focusPos = getUint16(buffer, 2);
                 if (focusPos != null)
                 {
-                    sharedData.param[10] = (int)focusPos.Value;
+                    sharedData.param[(int)SharedData.ParamID.FOCUS_POS] = (int)focusPos.Value;
                     ret = true;
                     detectFocusPosition.StopInqWhenNoChange(ref msgBoxes[(int)MsgBoxNames.INQ_FOCUS_POS], (int)focusPos.Value);
                 }
@@ -753,7 +753,7 @@ namespace LizardControl
                 zoomPos = getUint16(buffer, 2);
                 if (zoomPos != null)
                 {
-                    sharedData.param[11] = (int)zoomPos.Value;
+                    sharedData.param[(int)SharedData.ParamID.ZOOM_POS] = (int)zoomPos.Value;
                     ret = true;
                     detectZoomPosition.StopInqWhenNoChange(ref msgBoxes[(int)MsgBoxNames.INQ_ZOOM_POS], (int)zoomPos.Value);
                 }
@@ -775,8 +775,8 @@ namespace LizardControl
                 tiltPos = getInt16(buffer, 7);
                 if (panPos != null && tiltPos != null)
                 {
-                    sharedData.param[12] = (int)tiltPos.Value;
-                    sharedData.param[13] = (int)panPos.Value;
+                    sharedData.param[(int)SharedData.ParamID.ANGLE_POS1] = (int)tiltPos.Value;
+                    sharedData.param[(int)SharedData.ParamID.ANGLE_POS2] = (int)panPos.Value;
                     ret = true;
                     // The change key packs the low 16 bits of pan with tilt shifted up 16, so
                     // movement on either axis counts as a change.
@@ -799,8 +799,8 @@ namespace LizardControl
                 tiltPos = getInt16(buffer, 7);
                 if (panPos != null && tiltPos != null)
                 {
-                    sharedData.param[14] = (int)tiltPos.Value;
-                    sharedData.param[15] = (int)panPos.Value;
+                    sharedData.param[(int)SharedData.ParamID.LED1] = (int)tiltPos.Value;
+                    sharedData.param[(int)SharedData.ParamID.LED2] = (int)panPos.Value;
                     ret = true;
                     detectLedPosition.StopInqWhenNoChange(ref msgBoxes[(int)MsgBoxNames.INQ_LED_ADJUST], panPos.Value & 0xFFFF | (tiltPos.Value << 16));
                 }
@@ -819,7 +819,7 @@ namespace LizardControl
                 // value. Byte 2 needs no mask because the framing check already requires its top
                 // bit to be clear.
                 vpPanPos = (UInt32)buffer[3] << 7 & 0x380U | buffer[2];
-                sharedData.param[16] = (int)vpPanPos;
+                sharedData.param[(int)SharedData.ParamID.IR1] = (int)vpPanPos;
 
                 // An 11-bit signed value: bits 4-10 come from byte 4, bits 0-3 from bits 3-6 of
                 // byte 3. Bit 10 is the sign. Example: 0x7FF becomes -1.
@@ -827,14 +827,14 @@ namespace LizardControl
                      ((UInt32)buffer[3] >> 3  & 0x0F);
                 if ((vpPanPos & 0x400) == 0x400) //  2s complement sign bit
                     vpPanPos |= 0xFFFFF800U;
-                sharedData.param[18] = (int)vpPanPos;
+                sharedData.param[(int)SharedData.ParamID.ANGLE_SPEED1] = (int)vpPanPos;
 
                 // A 16-bit signed value: bits 14-15 come from bits 0-1 of byte 7, bits 7-13 from
                 // byte 6, bits 0-6 from byte 5.
                 vpTiltPos = (UInt32)buffer[7] << 14 & 0xC000U | (UInt32)buffer[6] << 7 & 0x3F80U | buffer[5] & 0x7FU;
                 if ((vpTiltPos & 0x8000) == 0x8000) //  2s complement sign bit
                     vpTiltPos |= 0xFFFF0000U;
-                sharedData.param[20] = (int)vpTiltPos;
+                sharedData.param[(int)SharedData.ParamID.ENCODER1] = (int)vpTiltPos;
 
                 // Alarm bits interleave the two sets: bits 2-5 of byte 7 map to 1, 4, 8 and 64,
                 // and bits 2-5 of byte 13 map to 2, 16, 32 and 128.
@@ -848,18 +848,18 @@ namespace LizardControl
                     alarm |= 64;
 
                 vcPanPos = (UInt32)buffer[9] << 7 & 0x380U | buffer[8];
-                sharedData.param[17] = (int)vcPanPos;
+                sharedData.param[(int)SharedData.ParamID.IR2] = (int)vcPanPos;
 
                 vcPanPos = (UInt32)buffer[10] << 4  & 0x7F0U | 
                      ((UInt32)buffer[9] >> 3  & 0x0F);
                 if ((vcPanPos & 0x400) == 0x400) //  2s complement sign bit
                     vcPanPos |= 0xFFFFF800U;
-                sharedData.param[19] = (int)vcPanPos;
+                sharedData.param[(int)SharedData.ParamID.ANGLE_SPEED2] = (int)vcPanPos;
 
                 vcTiltPos = (UInt32)buffer[13] << 14 & 0xC000U | (UInt32)buffer[12] << 7 & 0x3F80U | buffer[11] & 0x7FU;
                 if ((vcTiltPos & 0x8000) == 0x8000) //  2s complement sign bit
                     vcTiltPos |= 0xFFFF0000U;
-                sharedData.param[21] = (int)vcTiltPos;
+                sharedData.param[(int)SharedData.ParamID.ENCODER2] = (int)vcTiltPos;
 
                 if ((buffer[13] & 0x04) != 0)
                     alarm |= 2;
@@ -869,7 +869,7 @@ namespace LizardControl
                     alarm |= 32;
                 if ((buffer[13] & 0x20) != 0)
                     alarm |= 128;
-                sharedData.param[22] = (int)alarm;
+                sharedData.param[(int)SharedData.ParamID.STATUS_FLAGS] = (int)alarm;
 
                 // Only the two tilt values, ORed together, decide whether polling can stop.
                 detectPTC90Data.StopInqWhenNoChange(ref msgBoxes[(int)MsgBoxNames.INQ_PTC90DATA], (int)(vpTiltPos | vcTiltPos));
