@@ -253,7 +253,7 @@ namespace LizardControl
                             // look for '0xFF' to signify the end of a VISCA message
 
                             messageBuffer[messageBufferIndex++] = bytes[i];
-                            if (bytes[i] == (byte)255)
+                            if (bytes[i] == 0xFF)
                             {
                                 // The length passed includes the 0xFF terminator.
                                 _visca.messageReceive(messageBuffer, messageBufferIndex);
@@ -296,7 +296,7 @@ namespace LizardControl
             char[] c = new char[n * 2];
             for (int i=0; i<n; ++i)
             {
-                int num = (int)bytes[i];
+                int num = bytes[i];
                 c[i * 2] = hexDigits[num >> 4];
                 c[i * 2 + 1] = hexDigits[num & 0x0F];
             }

@@ -170,8 +170,8 @@ namespace LizardControl
                 return;
             }
 
-            UInt32 header = (UInt32)buffer[0];
-            UInt32 destination = (UInt32)(header & 0x07);
+            UInt32 header = buffer[0];
+            UInt32 destination = header & 0x07;
 
             // 0x88 is a broadcast reply. It is accepted only as the answer to the address-set or
             // interface-clear message currently in progress.
@@ -673,7 +673,7 @@ namespace LizardControl
             UInt32 b0 = buffer[offs + 0], b1 = buffer[offs + 1], b2 = buffer[offs + 2], b3 = buffer[offs + 3];
 
             if (( (b0 | b1 | b2 | b3) & 0xF0) == 0)
-                val = (UInt32)((b0 << 12) + (b1 << 8) + (b2 << 4) + b3);
+                val = (b0 << 12) + (b1 << 8) + (b2 << 4) + b3;
             return val;
         }
 
@@ -775,8 +775,8 @@ namespace LizardControl
                 tiltPos = getInt16(buffer, 7);
                 if (panPos != null && tiltPos != null)
                 {
-                    sharedData.param[(int)SharedData.ParamID.ANGLE_POS1] = (int)tiltPos.Value;
-                    sharedData.param[(int)SharedData.ParamID.ANGLE_POS2] = (int)panPos.Value;
+                    sharedData.param[(int)SharedData.ParamID.ANGLE_POS1] = tiltPos.Value;
+                    sharedData.param[(int)SharedData.ParamID.ANGLE_POS2] = panPos.Value;
                     ret = true;
                     // The change key packs the low 16 bits of pan with tilt shifted up 16, so
                     // movement on either axis counts as a change.
@@ -799,8 +799,8 @@ namespace LizardControl
                 tiltPos = getInt16(buffer, 7);
                 if (panPos != null && tiltPos != null)
                 {
-                    sharedData.param[(int)SharedData.ParamID.LED1] = (int)tiltPos.Value;
-                    sharedData.param[(int)SharedData.ParamID.LED2] = (int)panPos.Value;
+                    sharedData.param[(int)SharedData.ParamID.LED1] = tiltPos.Value;
+                    sharedData.param[(int)SharedData.ParamID.LED2] = panPos.Value;
                     ret = true;
                     detectLedPosition.StopInqWhenNoChange(ref msgBoxes[(int)MsgBoxNames.INQ_LED_ADJUST], panPos.Value & 0xFFFF | (tiltPos.Value << 16));
                 }
@@ -924,11 +924,11 @@ namespace LizardControl
             {
                 values[index] = new_value;
                 index = (index + 1) % values.Length;
-                int first = (int)values[0];
+                int first = values[0];
                 int i = 1;
                 for (; i < values.Length; i++)
                 {
-                    if (first != (int)values[i])
+                    if (first != values[i])
                         break;
                 }
                 return i == values.Length;

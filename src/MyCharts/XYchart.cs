@@ -73,8 +73,8 @@ namespace MyCharts
             // draw new data as a line to previous data point
             // the y1, y2 arguments are in user-defined units
             // and have to be translated to pixels
-            int destY1 = (int)((double)graphBitmap.PixelHeight/(y1Max-y1Min) * (y1Max-y1));
-            int destY2 = (int)((double)graphBitmap.PixelHeight/(y2Max-y2Min) * (y2Max-y2));
+            int destY1 = (int)(graphBitmap.PixelHeight/(y1Max-y1Min) * (y1Max-y1));
+            int destY2 = (int)(graphBitmap.PixelHeight/(y2Max-y2Min) * (y2Max-y2));
 
             int destX = (int)x;     // we ignore subpixel symbols, just truncate
             // A jump of more than 100 px, such as a wrap back to the left edge, restarts the
