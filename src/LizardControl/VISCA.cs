@@ -423,7 +423,7 @@ namespace LizardControl
                 tilt = i;
                 rotate = j;
 
-                // Pan speed comes from PAN_SPEED and tilt speed from TILT_SPEED.
+                // The encoding takes the pan speed first, then the tilt speed.
                 encode_Cmd_PanTiltSpeed(str_PanTilt_Speed, rotate, tilt);
                 msgBoxes[(int)MsgBoxNames.CMD_PAN_TILT_SPEED].message = str_PanTilt_Speed;
                 ret = (int)MsgBoxNames.CMD_PAN_TILT_SPEED;
